@@ -31,7 +31,7 @@ internal static class Licence
                     if (key.Length == 0) return Refused("Enter a licence key.");
                     try
                     {
-                        var ask = new JsonObject { ["key"] = key, ["product"] = "Lift 3D", ["version"] = Program.Product.Version };
+                        var ask = new JsonObject { ["key"] = key, ["version"] = Program.Product.Version };
                         using var r = await Http.PostAsync(Server, new StringContent(ask.ToJsonString(), Encoding.UTF8, "application/json"));
                         var answer = JsonNode.Parse(await r.Content.ReadAsStringAsync()) as JsonObject;
                         if (!r.IsSuccessStatusCode || answer?["ok"]?.GetValue<bool>() != true)

@@ -49,7 +49,12 @@ internal static class Program
         using var watch = new FileSystemWatcher(Paths.SettingsDir, Path.GetFileName(HandOver));
         watch.Created += (_, _) => form.BeginInvoke(new Action(form.ComeForward));
         watch.Renamed += (_, _) => form.BeginInvoke(new Action(form.ComeForward));
-        form.Shown += (_, _) => watch.EnableRaisingEvents = true;
+        // A file handed over before the window was shown is taken up then.
+        form.Shown += (_, _) =>
+        {
+            watch.EnableRaisingEvents = true;
+            form.ComeForward();
+        };
         Application.Run(form);
     }
 }

@@ -58,11 +58,6 @@ public sealed class CoreWebView2Environment
         browser.BeginErrorReadLine();
         var environment = new CoreWebView2Environment(browser);
         AppDomain.CurrentDomain.ProcessExit += (_, _) => environment.Close();
-        if (await Task.WhenAny(found.Task, Task.Delay(30000)) != found.Task)
-        {
-            environment.Close();
-            throw new WebView2RuntimeNotFoundException("chromium did not start");
-        }
         environment.DevTools = await found.Task;
         return environment;
     }
@@ -80,18 +75,9 @@ public sealed class CoreWebView2Environment
     }
 }
 
-public sealed class CoreWebView2WebResourceResponse(Stream content, int statusCode, string reasonPhrase, string headers)
-{
-    internal Stream Content { get; } = content;
-    internal int StatusCode { get; } = statusCode;
-    internal string ReasonPhrase { get; } = reasonPhrase;
-    internal string Headers { get; } = headers;
-}
+public sealed record CoreWebView2WebResourceResponse(Stream Content, int StatusCode, string ReasonPhrase, string Headers);
 
-public sealed class CoreWebView2WebResourceRequest(string uri)
-{
-    public string Uri { get; } = uri;
-}
+public sealed record CoreWebView2WebResourceRequest(string Uri);
 
 public sealed class CoreWebView2WebResourceRequestedEventArgs(string uri) : EventArgs
 {
