@@ -260,8 +260,9 @@ public sealed class CoreWebView2
                 break;
             case "Page.screencastFrame":
                 _ = Send("Page.screencastFrameAck", new JsonObject { ["sessionId"] = (int)p["sessionId"] });
-                var frame = Image.FromStream(new MemoryStream(Convert.FromBase64String((string)p["data"])));
-                OnUi(() => _view.ShowFrame(frame));
+                // GDI+ is only used on the UI thread.
+                var frame = new MemoryStream(Convert.FromBase64String((string)p["data"]));
+                OnUi(() => _view.ShowFrame(Image.FromStream(frame)));
                 break;
             case "Target.targetCreated" when (string)p["targetInfo"]["openerId"] == _target:
                 OnUi(() =>

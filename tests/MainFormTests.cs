@@ -49,7 +49,7 @@ public class MainFormTests
         await Window.Click("Save", project);
         await w.UntilPage("Lift.stats().dirty === false");
         await w.Menu("Close Drawing");
-        await w.UntilPage("document.getElementById('recent')?.childElementCount > 0");
+        await w.UntilPage("window.Lift && !Lift.stats()");
         await w.Menu("Open…");
         await Window.Click("Open", project);
         await w.UntilPage("Lift.stats()?.name === 'room.png' && document.querySelector('#view canvas').width === 60");
@@ -93,7 +93,7 @@ public class MainFormTests
         await w.Eval("document.querySelector('#recent li').click()");
         await w.UntilPage("Lift.stats()?.name === 'recent.png'");
         await w.Menu("Clear Menu");
-        Assert.Equal("[]", File.ReadAllText(Window.Settings("recent.json")));
+        await Window.Until(() => File.ReadAllText(Window.Settings("recent.json")) == "[]");
         Assert.Equal("[]", (await w.Ask("{ action: 'recent' }")).ToJsonString());
     }
 

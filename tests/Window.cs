@@ -81,11 +81,8 @@ internal sealed class Window : IDisposable
         return JsonNode.Parse(JsonNode.Parse(await Eval($"__answers[{id}]")).GetValue<string>());
     }
 
-    public Task Menu(string text) => OnUi(() =>
-    {
-        Items(Form.MainMenuStrip.Items).First(i => i.Text == text).PerformClick();
-        return 0;
-    });
+    /// <summary>Clicks a menu item without waiting for what it does, which may be a modal dialog.</summary>
+    public Task Menu(string text) => Task.Run(() => Ui.Post(_ => Items(Form.MainMenuStrip.Items).First(i => i.Text == text).PerformClick(), null));
 
     /// <summary>Clicks a button of the dialog that is open, as a user does; a file dialog gets the path typed in first.</summary>
     public static Task Click(string button, string path = null) => Until(() =>
@@ -93,7 +90,7 @@ internal sealed class Window : IDisposable
         var dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f is not MainForm && f.Visible);
         var b = dialog == null ? null : Controls(dialog).OfType<Button>().FirstOrDefault(c => c.Text.Replace("&", "") == button);
         if (b == null) return false;
-        if (path != null) dialog.ActiveControl.Text = path;
+        if (path != null) Controls(dialog).OfType<ComboBox>().Single(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
         b.PerformClick();
         return true;
     });
