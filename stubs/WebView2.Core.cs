@@ -189,12 +189,6 @@ public sealed class CoreWebView2
 
     internal void Input(string method, JsonObject args) => _ = Send(method, args);
 
-    internal void Close()
-    {
-        _ = Send("Browser.close", page: false);
-        Environment.Close();
-    }
-
     // Every document of the page is paused, for NavigationStarting, and so is every request
     // that a filter names, for WebResourceRequested.
     private Task EnableFetch() => Send("Fetch.enable", new JsonObject

@@ -100,7 +100,7 @@ public class WebView2 : Control
 
     protected override void Dispose(bool disposing)
     {
-        if (disposing) CoreWebView2?.Close();
+        if (disposing) CoreWebView2?.Environment.Close();
         base.Dispose(disposing);
     }
 

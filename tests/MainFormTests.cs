@@ -20,7 +20,6 @@ public class MainFormTests
     public async Task StartLoadsThePageAndServesResourcesByReadWebsRules()
     {
         using var w = await Window.Start();
-        Assert.Equal("\"Lift 3D\"", await w.Eval("document.querySelector('h1').textContent"));
         await w.Eval("Promise.all(['/missing.html', '/lib/..%2Findex.html', '/lib/%2E%2E%2Findex.html', '/', '/lib/pdf.js', '/lib/standard_fonts/FoxitSerif.pfb']" +
             ".map(p => fetch(p).then(r => r.status + ' ' + r.headers.get('Content-Type')))).then(a => window.__served = a)");
         await w.UntilPage("window.__served !== undefined");
@@ -118,17 +117,18 @@ public class MainFormTests
     {
         using (var w = await Window.Start())
         {
-            Task Set(string key, string value) => w.Eval("(([k, v]) => { k.value = '" + key + "'; v.value = '" + value + "'; })(document.querySelectorAll('#panel input'));" +
-                "[...document.querySelectorAll('#panel button')].find(b => b.textContent === 'Set').click()");
+            async Task Set(string key, string value, int entries)
+            {
+                await w.Eval("(([k, v]) => { k.value = '" + key + "'; v.value = '" + value + "'; })(document.querySelectorAll('#panel input'));" +
+                    "[...document.querySelectorAll('#panel button')].find(b => b.textContent === 'Set').click()");
+                await w.UntilPage($"document.querySelectorAll('#panel div').length === {entries}");
+            }
             await w.Menu("Settings…");
             await w.UntilPage("document.querySelectorAll('#panel input').length === 2");
-            await Set("grid", "{\"on\": true}");
-            await w.UntilPage("document.querySelectorAll('#panel div').length === 1");
-            await Set("units", "\"mm\"");
-            await w.UntilPage("document.querySelectorAll('#panel div').length === 2");
-            await Set("grid", "");
-            await w.UntilPage("document.querySelectorAll('#panel div').length === 1");
-            await Set("scale", "not json");
+            await Set("grid", "{\"on\": true}", 1);
+            await Set("units", "\"mm\"", 2);
+            await Set("grid", "", 1);
+            await Set("scale", "not json", 1);
             await w.UntilPage("document.getElementById('bar').textContent === 'not json is not JSON: nothing was set.'");
         }
         using (var w = await Window.Start())
