@@ -16,7 +16,7 @@ using System.Threading.Tasks;
 
 namespace Microsoft.Web.WebView2.Core;
 
-public class WebView2RuntimeNotFoundException(string message, Exception inner = null) : Exception(message, inner);
+public class WebView2RuntimeNotFoundException(string message) : Exception(message);
 
 public enum CoreWebView2WebResourceContext { All }
 
@@ -36,25 +36,20 @@ public sealed class CoreWebView2Environment
         var found = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         var browser = new Process
         {
-            StartInfo = new ProcessStartInfo("chromium", "--headless --no-sandbox --disable-gpu --no-first-run --disable-background-networking --disable-component-update --disable-sync --remote-debugging-port=0 --user-data-dir=\"" + userDataFolder + "\" about:blank")
+            // chromium ends when this program's end closes the shell's standard input, however it ends.
+            StartInfo = new ProcessStartInfo("/bin/sh", "-c \"command -v chromium > /dev/null || exit 1; chromium \\\"$@\\\" & read x; kill $!\" sh --headless --no-sandbox --disable-gpu --no-first-run --disable-background-networking --disable-component-update --disable-sync --remote-debugging-port=0 \"--user-data-dir=" + userDataFolder + "\" about:blank")
             {
                 UseShellExecute = false,
+                RedirectStandardInput = true,
                 RedirectStandardError = true,
             },
         };
         browser.ErrorDataReceived += (_, e) =>
         {
-            if (e.Data == null) found.TrySetException(new WebView2RuntimeNotFoundException("chromium ended before it was ready"));
+            if (e.Data == null) found.TrySetException(new WebView2RuntimeNotFoundException("chromium is not installed, or ended before it was ready"));
             else if (e.Data.StartsWith("DevTools listening on ")) found.TrySetResult(e.Data.Substring(22).Trim());
         };
-        try
-        {
-            browser.Start();
-        }
-        catch (System.ComponentModel.Win32Exception ex)
-        {
-            throw new WebView2RuntimeNotFoundException("chromium is not installed", ex);
-        }
+        browser.Start();
         browser.BeginErrorReadLine();
         var environment = new CoreWebView2Environment(browser);
         AppDomain.CurrentDomain.ProcessExit += (_, _) => environment.Close();
@@ -69,7 +64,7 @@ public sealed class CoreWebView2Environment
     {
         try
         {
-            if (!_browser.HasExited) _browser.Kill();
+            _browser.StandardInput.Close();
         }
         catch (Exception) { }
     }

@@ -78,7 +78,10 @@ public class WebView2 : Control
         Mouse("mouseWheel", e);
     }
 
+    // Every key and character is the page's, never a dialog key or a menu's mnemonic.
     protected override bool IsInputKey(Keys keyData) => true;
+
+    protected override bool IsInputChar(char charCode) => true;
 
     protected override void OnKeyDown(KeyEventArgs e)
     {

@@ -78,7 +78,6 @@ public class MainFormTests
         finally
         {
             first.Kill();
-            Process.Start("pkill", $"-f \"{home}\"").WaitForExit();
         }
     }
 
