@@ -52,7 +52,6 @@ public sealed class CoreWebView2Environment
         browser.Start();
         browser.BeginErrorReadLine();
         var environment = new CoreWebView2Environment(browser);
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => environment.Close();
         environment.DevTools = await found.Task;
         return environment;
     }
