@@ -26,9 +26,13 @@ public sealed class CoreWebView2Environment
 {
     private readonly Process _browser;
 
-    private CoreWebView2Environment(Process browser) => _browser = browser;
+    private CoreWebView2Environment(Process browser, string devTools)
+    {
+        _browser = browser;
+        DevTools = devTools;
+    }
 
-    internal string DevTools { get; private set; }
+    internal string DevTools { get; }
 
     /// <summary>Starts headless chromium with its data in userDataFolder.</summary>
     public static async Task<CoreWebView2Environment> CreateAsync(string userDataFolder = null)
@@ -51,9 +55,7 @@ public sealed class CoreWebView2Environment
         };
         browser.Start();
         browser.BeginErrorReadLine();
-        var environment = new CoreWebView2Environment(browser);
-        environment.DevTools = await found.Task;
-        return environment;
+        return new CoreWebView2Environment(browser, await found.Task);
     }
 
     public CoreWebView2WebResourceResponse CreateWebResourceResponse(Stream content, int statusCode, string reasonPhrase, string headers) =>
