@@ -508,7 +508,7 @@ internal sealed class MainForm : Form
                         // The raw PNG stream is kept alongside a bitmap, so apps that read "PNG"
                         // keep its transparency while others fall back to the plain image.
                         obj.SetData("PNG", false, new MemoryStream(bytes));
-                        using (var ms = new MemoryStream(bytes)) obj.SetImage(new Bitmap(Image.FromStream(ms)));
+                        using (var ms = new MemoryStream(bytes)) using (var img = Image.FromStream(ms)) obj.SetImage(new Bitmap(img));
                         // true keeps the data on the clipboard after Lift 3D exits.
                         Clipboard.SetDataObject(obj, true);
                         Reply(id, true);
