@@ -71,13 +71,13 @@ internal sealed class MainForm : Form
         try
         {
             if (File.Exists(PrefsFile))
-                _prefs = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(PrefsFile)) as JsonObject ?? new();
+                _prefs = JsonNode.Parse(File.ReadAllText(PrefsFile)) as JsonObject ?? new();
         }
         catch (Exception) { }
         try
         {
             if (File.Exists(RecentFile))
-                _recents = (System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(RecentFile)) as System.Text.Json.Nodes.JsonArray ?? new())
+                _recents = (JsonNode.Parse(File.ReadAllText(RecentFile)) as JsonArray ?? new())
                     .Select(n => n?.GetValue<string>() ?? "").Where(File.Exists).ToList();
         }
         catch (Exception) { }
@@ -252,7 +252,7 @@ internal sealed class MainForm : Form
         try
         {
             Directory.CreateDirectory(Program.Paths.SettingsDir);
-            File.WriteAllText(RecentFile, new System.Text.Json.Nodes.JsonArray(_recents.Select(p => (System.Text.Json.Nodes.JsonNode)System.Text.Json.Nodes.JsonValue.Create(p)).ToArray()).ToJsonString());
+            File.WriteAllText(RecentFile, new JsonArray(_recents.Select(p => (JsonNode)JsonValue.Create(p)).ToArray()).ToJsonString());
         }
         catch (Exception) { }
     }
@@ -322,7 +322,7 @@ internal sealed class MainForm : Form
         {
             try
             {
-                var post = System.Text.Json.Nodes.JsonNode.Parse(e.TryGetWebMessageAsString()) as JsonObject;
+                var post = JsonNode.Parse(e.TryGetWebMessageAsString()) as JsonObject;
                 if (post?["msg"] is JsonObject msg)
                     _ = Handle(post["id"]?.GetValue<int>() ?? 0, msg);
             }
@@ -365,13 +365,13 @@ internal sealed class MainForm : Form
         if (_web.CoreWebView2 != null) _ = _web.CoreWebView2.ExecuteScriptAsync(code);
     }
 
-    private void Reply(int id, System.Text.Json.Nodes.JsonNode v)
+    private void Reply(int id, JsonNode v)
     {
         var json = v == null ? "null" : v.ToJsonString();
         // The reply JSON is passed as a JS string literal, not spliced in as code. For example a
         // reply of true becomes window.__liftReply(7, "true"), and the page parses the string
         // itself.
-        Js("window.__liftReply(" + id + ", " + System.Text.Json.Nodes.JsonValue.Create(json).ToJsonString() + ")");
+        Js("window.__liftReply(" + id + ", " + JsonValue.Create(json).ToJsonString() + ")");
     }
 
     private void OpenPath(string path)
@@ -385,7 +385,7 @@ internal sealed class MainForm : Form
             NoteRecent(path);
             // The name and the base64 body are each encoded as JSON strings, so quotes or
             // backslashes in a file name cannot break out of the script call.
-            Js("Lift.openData(" + System.Text.Json.Nodes.JsonValue.Create(Path.GetFileName(path)).ToJsonString() + ", " + System.Text.Json.Nodes.JsonValue.Create(Convert.ToBase64String(bytes)).ToJsonString() + ")");
+            Js("Lift.openData(" + JsonValue.Create(Path.GetFileName(path)).ToJsonString() + ", " + JsonValue.Create(Convert.ToBase64String(bytes)).ToJsonString() + ")");
         }
         catch (Exception ex)
         {
@@ -430,7 +430,7 @@ internal sealed class MainForm : Form
                     break;
 
                 case "recent":
-                    Reply(id, new System.Text.Json.Nodes.JsonArray(_recents.Where(File.Exists).Take(10).Select(p => (System.Text.Json.Nodes.JsonNode)new JsonObject
+                    Reply(id, new JsonArray(_recents.Where(File.Exists).Take(10).Select(p => (JsonNode)new JsonObject
                     {
                         ["name"] = Path.GetFileName(p),
                         ["dir"] = Path.GetDirectoryName(p),
@@ -520,7 +520,7 @@ internal sealed class MainForm : Form
                     break;
 
                 case "shape":
-                    Reply(id, new System.Text.Json.Nodes.JsonArray());
+                    Reply(id, new JsonArray());
                     break;
 
                 case "prefs":
